@@ -220,9 +220,9 @@ where
 			int attempt = 0;
 			while(!shouldStop()) {
 				try {
-					var x = wait.Subtract(DateTime.Now);
-					if(x.TotalSeconds > 0)
-						System.Threading.Thread.Sleep(Convert.ToInt32(x.TotalMilliseconds));
+					var remaining = wait.Subtract(DateTime.Now);
+					if(remaining.TotalSeconds > 0)
+						System.Threading.Thread.Sleep(Convert.ToInt32(remaining.TotalMilliseconds));
 
 					attempt++;
 					var cn = new SqlConnection(connectString);
